@@ -103,13 +103,14 @@ namespace EvviMex.Tests
         [Fact]
         public async Task DownloadFileAsync_WithoutUrl_FetchesPatchBaseUrlIntoANewFolder_ThenReplacesTheFile()
         {
-            var file = new PatchFile { Path = "sub/a.dat" };
+            var file = new PatchFile { Path = "sub/a.dat", Md5 = Md5Hex("old") };
             var progress = new Reports<(long bytesDone, long bytesTotal, string fileName)>();
             _server.Serve(Config.PatchBaseUrl + "sub/a.dat", "old");
             await _updater.DownloadFileAsync(file, _root, progress, CancellationToken.None);
             Assert.Equal("old", File.ReadAllText(Local("sub/a.dat")));
 
             _server.Serve(Config.PatchBaseUrl + "sub/a.dat", "new content");
+            file.Md5 = Md5Hex("new content");
             await _updater.DownloadFileAsync(file, _root, progress, CancellationToken.None);
 
             Assert.Equal("new content", File.ReadAllText(Local("sub/a.dat")));
@@ -122,7 +123,7 @@ namespace EvviMex.Tests
         {
             _server.Serve("https://mirror.example/b.dat", "mirror");
 
-            await _updater.DownloadFileAsync(new PatchFile { Path = "b.dat", Url = "https://mirror.example/b.dat" },
+            await _updater.DownloadFileAsync(new PatchFile { Path = "b.dat", Url = "https://mirror.example/b.dat", Md5 = Md5Hex("mirror") },
                 _root, new Reports<(long, long, string)>(), CancellationToken.None);
 
             Assert.Equal("mirror", File.ReadAllText(Local("b.dat")));
@@ -137,6 +138,11 @@ namespace EvviMex.Tests
             await Assert.ThrowsAsync<HttpRequestException>(() =>
                 _updater.DownloadFileAsync(new PatchFile { Path = "c.dat" }, _root, sink, CancellationToken.None));
             Assert.Equal("old", File.ReadAllText(Local("c.dat")));
+
+            _server.Serve(Config.PatchBaseUrl + "c.dat", "altered");
+            await Assert.ThrowsAsync<InvalidDataException>(() =>
+                _updater.DownloadFileAsync(new PatchFile { Path = "c.dat", Md5 = Md5Hex("new") }, _root, sink, CancellationToken.None));
+            Assert.Equal(new[] { "old" }, Directory.GetFiles(_root).Select(File.ReadAllText));
 
             await Assert.ThrowsAsync<InvalidDataException>(() =>
                 _updater.DownloadFileAsync(new PatchFile { Path = "../c.dat" }, _root, sink, CancellationToken.None));

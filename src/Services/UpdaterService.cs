@@ -73,7 +73,7 @@ namespace EvviMex.Services
 
         /// <summary>
         /// Stream-downloads one file with byte-level progress into a temp file,
-        /// closes it and then swaps it in place of the old one. Each parallel call MUST get a distinct
+        /// closes it, checks its MD5 against the manifest and then swaps it in place of the old one. Each parallel call MUST get a distinct
         /// <paramref name="progress"/> sink so byte counts don't interleave.
         /// </summary>
         public async Task DownloadFileAsync(
@@ -112,6 +112,11 @@ namespace EvviMex.Services
             }
 
             // the tmp file is fully flushed & closed here, before we touch anything else
+            if (!string.Equals(ComputeMd5(tmp), file.Md5, StringComparison.OrdinalIgnoreCase))
+            {
+                File.Delete(tmp);
+                throw new InvalidDataException("MD5 mismatch with the manifest: " + file.Path);
+            }
 
             // ---- atomic rename with rollback on failure ----
             string backup = local + ".bak";
