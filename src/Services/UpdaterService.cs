@@ -251,7 +251,7 @@ namespace EvviMex.Services
                        $"del \"{oldName}\"\n" +
                        $"del \"{script}\"\n";
 
-            System.IO.File.WriteAllText(script, body);
+            File.WriteAllText(script, body);
 
             Process.Start(new ProcessStartInfo
             {
